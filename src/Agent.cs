@@ -127,10 +127,9 @@ namespace FenreTec
                             // compared, so host clock skew does not affect this age.
                             var tm = DateTime.Now - hvParam.Date;
 
-                            // TimeSpan.Minutes is the minutes component only, so an age of 1 hour
-                            // 0 minutes reads as 0 and is kept; only ages whose minute part
-                            // reaches 2 are removed.
-                            if (tm.Minutes > 1)
+                            // The whole age counts, so replies more than a minute old are
+                            // removed.
+                            if (tm.TotalMinutes > 1)
                                 rk.DeleteValue(register);
                         }
                         catch (Exception ex)

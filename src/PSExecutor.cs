@@ -138,10 +138,9 @@ namespace FenreTec
                                     foreach (var warning in powershell.Streams.Warning)
                                         result.DebugWarnings.Add(warning.Message);
 
-                                    // Warnings override an Error status from the error stream, so
-                                    // a script with both errors and warnings reports Warning and
-                                    // its errors are ignored by the caller.
-                                    result.Status = PSLocalResult.ResultType.Warning;
+                                    // An Error status from the error stream is kept.
+                                    if (result.Status != PSLocalResult.ResultType.Error)
+                                        result.Status = PSLocalResult.ResultType.Warning;
                                 }
 
                                 if (powershell.Streams.Debug.Count > 0)
