@@ -113,14 +113,23 @@ namespace FenreTec.Tests
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry;
             var service = Process.Start(info);
 
-            var values = Path.Combine(registry, "LocalMachine", "software", "microsoft", "virtual machine", "guest", "values.xml");
-            var version = AgentTests.AgentField("KEYAGENTINSTALLED");
-            for (var i = 0; i < 60 && !(File.Exists(values) && File.ReadAllText(values).Contains(version)); i++)
-                Thread.Sleep(500);
-            Assert.Contains(version, File.ReadAllText(values));
+            try
+            {
+                var values = Path.Combine(registry, "LocalMachine", "software", "microsoft", "virtual machine", "guest", "values.xml");
+                var version = AgentTests.AgentField("KEYAGENTINSTALLED");
+                for (var i = 0; i < 60 && !(File.Exists(values) && File.ReadAllText(values).Contains(version)); i++)
+                    Thread.Sleep(500);
+                Assert.Contains(version, File.ReadAllText(values));
 
-            Process.Start("kill", "-TERM " + service.Id).WaitForExit();
-            Assert.True(service.WaitForExit(20000));
+                Process.Start("kill", "-TERM " + service.Id).WaitForExit();
+                Assert.True(service.WaitForExit(20000));
+            }
+            finally
+            {
+                // A failed run must not leave the service holding the runner's output open.
+                if (!service.HasExited)
+                    service.Kill();
+            }
         }
     }
 }
