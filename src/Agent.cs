@@ -86,8 +86,9 @@ namespace FenreTec
                         }
                         catch (Exception ex)
                         {
-                            // On a failed execution the result still holds its defaults, so an
-                            // empty result is committed below whenever the request parsed.
+                            // On a failed execution the result carries the error, and is committed
+                            // below whenever the request parsed.
+                            result.Error = TruncateMessage(ex.Message);
                             LogError("Execution", ex);
                         }
 
@@ -183,9 +184,8 @@ namespace FenreTec
         {
             _flag = false;
 
-            // Stop returns once the loop thread is no longer Running; a thread inside Thread.Sleep
-            // reports WaitSleepJoin, so this can return before the thread has exited.
-            while (_thread.ThreadState == System.Threading.ThreadState.Running)
+            // Stop returns once the loop thread has exited, after any script it is running.
+            while (_thread.IsAlive)
                 Thread.Sleep(100);
         }
 
@@ -196,9 +196,11 @@ namespace FenreTec
             if (!EventLog.SourceExists(SERVICENAME))
                 EventLog.CreateEventSource(SERVICENAME, SERVICELOGNAME);
 
-            EventLog elog = new EventLog();
-            elog.Source = SERVICENAME;
-            elog.WriteEntry("<-->" + method + "<-->:" + ex.Message + " - " + ex.StackTrace, EventLogEntryType.Error);
+            using (EventLog elog = new EventLog())
+            {
+                elog.Source = SERVICENAME;
+                elog.WriteEntry("<-->" + method + "<-->:" + ex.Message + " - " + ex.StackTrace, EventLogEntryType.Error);
+            }
         }
       
         private static string Serialize<T>(T param) where T : class
