@@ -36,7 +36,7 @@ namespace FenreTec
         private const string RESULTKEYPATH = @"SOFTWARE\Microsoft\Virtual Machine\Guest";
 
         private static Thread _thread;
-        private static bool _flag;
+        private static bool _running;
 
         private static void ReadRegistry()
         {
@@ -44,16 +44,16 @@ namespace FenreTec
 
             if (rk != null)
             {
-                foreach (var register in rk.GetValueNames())
-                    if (register.StartsWith(KEYTESTPREFIX))
+                foreach (var valueName in rk.GetValueNames())
+                    if (valueName.StartsWith(KEYTESTPREFIX))
                     {
                         HVAppScriptResult result = new HVAppScriptResult();
-                        HVAppScript hvParam = null;
+                        HVAppScript request = null;
 
                         try
                         {
-                            hvParam = Deserialize<HVAppScript>(rk.GetValue(register) as string);
-                            string path = _tempDirPath + @"\" + KEYTESTPREFIX + hvParam.Id + ".ps1";
+                            request = Deserialize<HVAppScript>(rk.GetValue(valueName) as string);
+                            string path = _tempDirPath + @"\" + KEYTESTPREFIX + request.Id + ".ps1";
 
                             if (!File.Exists(path))
                             {
@@ -64,7 +64,7 @@ namespace FenreTec
                                 // A timeout of zero or less falls back to 60 seconds; the script
                                 // must already exist in the shared temp folder named by the
                                 // request Id.
-                                var psResult = PSExecutor.Execute(path, ToDictionary(hvParam.Params), hvParam.Timeout > 0 ? hvParam.Timeout : 60);
+                                var psResult = PSExecutor.Execute(path, ToDictionary(request.Params), request.Timeout > 0 ? request.Timeout : 60);
                                 result.ElapsedTime = psResult.ElapsedTime;
                                 result.Date = DateTime.Now;
 
@@ -72,11 +72,11 @@ namespace FenreTec
                                 // warnings still report their output rather than an error.
                                 if (psResult.Status != FenreTec.PSExecutor.PSLocalResult.ResultType.Error)
                                 {
-                                    var r = new StringBuilder();
+                                    var output = new StringBuilder();
                                     foreach (var str in psResult.Result)
-                                        r.AppendLine(str);
+                                        output.AppendLine(str);
 
-                                    result.Result = TruncateMessage(r.ToString());
+                                    result.Result = TruncateMessage(output.ToString());
                                 }
                                 else
                                 {
@@ -97,14 +97,14 @@ namespace FenreTec
                             // A request that could not be deserialized has no Id, so no result is
                             // written, but its value is still deleted so it is not retried every
                             // poll.
-                            if (hvParam != null)
-                                Registry.SetValue(HKEY + @"\" + RESULTKEYPATH, KEYRESULTPREFIX + hvParam.Id,
+                            if (request != null)
+                                Registry.SetValue(HKEY + @"\" + RESULTKEYPATH, KEYRESULTPREFIX + request.Id,
                                 Serialize<HVAppScriptResult>(result), RegistryValueKind.String);
 
                             // Deleting the request only after writing the result means the host
                             // never sees the request gone without a reply, unless the result write
                             // itself throws.
-                            rk.DeleteValue(register);
+                            rk.DeleteValue(valueName);
                         }
                         catch (Exception ex)
                         {
@@ -118,20 +118,20 @@ namespace FenreTec
 
             if (rk != null)
             {
-                foreach (var register in rk.GetValueNames())
-                    if (register.StartsWith(KEYRESULTPREFIX))
+                foreach (var valueName in rk.GetValueNames())
+                    if (valueName.StartsWith(KEYRESULTPREFIX))
                     {
                         try
                         {
-                            var hvParam = Deserialize<HVAppScriptResult>(rk.GetValue(register) as string);
+                            var reply = Deserialize<HVAppScriptResult>(rk.GetValue(valueName) as string);
                             // Date is set from the guest clock both when written and when
                             // compared, so host clock skew does not affect this age.
-                            var tm = DateTime.Now - hvParam.Date;
+                            var age = DateTime.Now - reply.Date;
 
                             // The whole age counts, so replies more than a minute old are
                             // removed.
-                            if (tm.TotalMinutes > 1)
-                                rk.DeleteValue(register);
+                            if (age.TotalMinutes > 1)
+                                rk.DeleteValue(valueName);
                         }
                         catch (Exception ex)
                         {
@@ -144,12 +144,12 @@ namespace FenreTec
 
         public static void Start()
         {
-            _flag = true;
+            _running = true;
             BeforeLoad();
 
             _thread = new Thread(() =>
             {
-                while (_flag)
+                while (_running)
                 {
                     ReadRegistry();
                     // The poll interval reuses MAXLENGTH, so a change to the truncation length
@@ -182,7 +182,7 @@ namespace FenreTec
 
         public static void Stop()
         {
-            _flag = false;
+            _running = false;
 
             // Stop returns once the loop thread has exited, after any script it is running.
             while (_thread.IsAlive)
@@ -244,19 +244,19 @@ namespace FenreTec
 
         private static Dictionary<string, object> ToDictionary(List<HVParam> list)
         {
-            var seq = new Dictionary<string, object>();
+            var dictionary = new Dictionary<string, object>();
 
             if (list != null)
             {
-                foreach (var keyValuePair in list)
+                foreach (var param in list)
                 {
                     // Dictionary.Add throws on a duplicate parameter name, failing the whole
                     // request.
-                    seq.Add(keyValuePair.Name, keyValuePair.Value);
+                    dictionary.Add(param.Name, param.Value);
                 }
             }
 
-            return seq;
+            return dictionary;
         }
 
         private static string TruncateMessage(string text)
@@ -268,15 +268,15 @@ namespace FenreTec
 
         private static List<string> ExToList(List<Exception> exceptions)
         {
-            var ex = new List<string>();
+            var messages = new List<string>();
 
             if (exceptions != null)
             {
                 foreach (var exception in exceptions)
-                    ex.Add(exception.Message + " ");
+                    messages.Add(exception.Message + " ");
             }
 
-            return ex;
+            return messages;
         }
     }
 }
