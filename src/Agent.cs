@@ -70,7 +70,7 @@ namespace FenreTec
 
                                 // Warning status counts as success here, so scripts that only emit
                                 // warnings still report their output rather than an error.
-                                if (psResult.Status != FenreTec.PSExecutor.PSLocalResult.ResultType.Error)
+                                if (psResult.Status != PSExecutor.PSLocalResult.ResultType.Error)
                                 {
                                     var output = new StringBuilder();
                                     foreach (var str in psResult.Result)
@@ -169,7 +169,7 @@ namespace FenreTec
         {
             try
             {
-                var fileVersionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location);
+                var fileVersionInfo = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
 
                 Registry.SetValue(HKEY + @"\" + RESULTKEYPATH, KEYAGENTINSTALLED,
                     fileVersionInfo.ProductVersion, RegistryValueKind.String);
@@ -205,23 +205,13 @@ namespace FenreTec
       
         private static string Serialize<T>(T param) where T : class
         {
-            var stream = new MemoryStream();
-
-            try
+            var outStream = new MemoryStream();
+            using (XmlTextWriter xmlTextWriter = new XmlTextWriter(outStream, Encoding.UTF8))
             {
-                var outStream = new MemoryStream();
-                using (XmlTextWriter xmlTextWriter = new XmlTextWriter(outStream, Encoding.UTF8))
-                {
-                    var serializer = new XmlSerializer(typeof(T));
-                    serializer.Serialize(xmlTextWriter, param);
-                    var content = outStream.ToArray();
-                    return Encoding.UTF8.GetString(content);
-                }
-            }
-            finally
-            {
-                stream.Close();
-                stream.Dispose();
+                var serializer = new XmlSerializer(typeof(T));
+                serializer.Serialize(xmlTextWriter, param);
+                var content = outStream.ToArray();
+                return Encoding.UTF8.GetString(content);
             }
         }
 
@@ -232,7 +222,7 @@ namespace FenreTec
             using (XmlTextReader xmlTextReader = new XmlTextReader(new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(param)))))
             {
                 XmlSerializer serializer = new XmlSerializer(typeof(T));
-                xmlTextReader.WhitespaceHandling = System.Xml.WhitespaceHandling.All;
+                xmlTextReader.WhitespaceHandling = WhitespaceHandling.All;
                 xmlTextReader.XmlResolver = null;
                 // Returns null for XML whose root does not match T; callers then fail with
                 // NullReferenceException, which their catch blocks log.
